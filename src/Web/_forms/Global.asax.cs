@@ -7,8 +7,6 @@ namespace Web._forms {
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
     using System.Collections.Generic;
-    using Microsoft.SharePoint.Utilities;
-    using Microsoft.SharePoint.WebControls;
     using System.Web.UI.WebControls;
     using System.Drawing;
     using com.swivelsecure.pinsafe;

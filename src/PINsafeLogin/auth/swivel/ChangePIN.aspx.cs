@@ -56,7 +56,9 @@ namespace PINsafeLogin.auth.swivel
 				IsRtl = false;
 			}
 
-			if (IsPostBack) {
+			if (IsPostBack && Request["cancel"] != null) {
+				DoCancel();
+			} else if (IsPostBack) {
 				string username = Request["username"];
 				string oldOtc = Request["oldOTC"];
 				string newOtc = Request["newOTC"];
@@ -137,7 +139,7 @@ namespace PINsafeLogin.auth.swivel
 
 		private void DoCancel()
 		{
-			if ("1".Equals(Result)) {
+			if ("1".Equals(Request["reason"])) {
 				/* Cannot continue, must change PIN */
 				Result = "Your PIN has expired. You must change it before continuing to OWA";
 				return;
