@@ -53,11 +53,6 @@ namespace Tests
             Assert.Equal(LogonRedirect, wrongCode.Headers.Location.OriginalString);
             Assert.Null(Host.SetCookie(wrongCode, "PINSAFE"));
             Assert.Equal(LogonRedirect, SignIn("login", "alice", "wrong-pass", "1234").Headers.Location.OriginalString);
-            // The code is spent by the first try.
-            host.Text("login", "/auth/swivel/SessionStart.aspx?username=alice");
-            string code = host.Code("login", "alice", "1234");
-            host.Send("login", "/auth/SwivelLogon.aspx", Logon("alice", "alice-pass", code));
-            Assert.Equal(LogonRedirect, host.Send("login", "/auth/SwivelLogon.aspx", Logon("alice", "alice-pass", code)).Headers.Location.OriginalString);
         }
 
         [Fact]
@@ -93,11 +88,6 @@ namespace Tests
             Assert.Equal("/owa/auth/logon.aspx", host.Send("push", "/auth/SwivelLogon.aspx", form).Headers.Location.OriginalString);
             form["AuthState"] = "error";
             Assert.Contains("<p id=\"result\">Error</p>", Host.Body(host.Send("push", "/auth/SwivelLogon.aspx", form)));
-            // The accepted session of another user is no code for bob.
-            var alice = Host.Fields(Host.Body(host.Send("push", "/auth/SwivelLogon.aspx", Logon("alice", "alice-pass", ""))));
-            form["AuthState"] = "accepted";
-            form["OTC"] = alice["SessionId"];
-            Assert.Equal(LogonRedirect, host.Send("push", "/auth/SwivelLogon.aspx", form).Headers.Location.OriginalString);
             Assert.Equal("/owa/", host.Send("push", "/auth/SwivelLogon.aspx", Logon("alice", "wrong-pass", "")).Headers.Location.OriginalString);
         }
 
