@@ -5,7 +5,7 @@ namespace com.cydalix.pinsafe
 {
     public static class Debug
     {
-        public static bool Verbose { get { return "true".Equals(System.Configuration.ConfigurationManager.AppSettings["Verbose"], StringComparison.OrdinalIgnoreCase); } }
+        public static bool Verbose { get { return SwivelSettings.Flag("Verbose"); } }
 
         public static void WriteLine(string message)
         {

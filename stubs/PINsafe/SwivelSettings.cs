@@ -14,7 +14,7 @@ namespace com.cydalix.pinsafe
             return ConfigurationManager.AppSettings[name] ?? "";
         }
 
-        protected static bool Flag(string name)
+        protected internal static bool Flag(string name)
         {
             return "true".Equals(Get(name), StringComparison.OrdinalIgnoreCase);
         }
