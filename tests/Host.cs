@@ -31,7 +31,8 @@ namespace Tests
             new[] { "web", "Web" },
             new[] { "web-allow", "Web", "AllowNonPINsafeUsers", "true", "SharePointWebApplicationUrl", "http://sharepoint.example" },
             new[] { "web-redirect", "Web", "AllowNonPINsafeUsers", "true", "SharePointWebApplicationUrl", "http://sharepoint.example",
-                "WebApplication", "http://sharepoint.example", "RedirectUrl", "/other/", "AuthUrl", "/_layouts/Authenticate.aspx" },
+                "WebApplication", "http://sharepoint.example", "RedirectUrl", "/other/", "AuthUrl", "/_layouts/Authenticate.aspx",
+                "AuthenticationDomain", "127.0.0.1" },
         };
         private const int FirstPort = 18180;
 

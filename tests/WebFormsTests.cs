@@ -7,7 +7,7 @@ namespace Tests
 {
     /// <summary>src/Web: "web" has the shipped settings; "web-allow" and "web-redirect" allow users
     /// unknown to the server and have the SharePoint web application at another URL, which only
-    /// "web-redirect" names in WebApplication.</summary>
+    /// "web-redirect" names in WebApplication; "web-redirect" has an authentication domain too.</summary>
     [Collection("host")]
     public class WebFormsTests
     {
@@ -86,6 +86,8 @@ namespace Tests
             Assert.Matches("expires=Thu, 01.Jan.1970", Host.SetCookie(response, "PINSAFE"));
             Assert.Matches("expires=Thu, 01.Jan.1970", Host.SetCookie(response, "FedAuth"));
             Assert.Null(Host.SetCookie(host.Send("web", "/_forms/Logoff.aspx"), "PINSAFE"));
+            // Login gives the cookie the authentication domain, so the expired copy carries it too.
+            Assert.Contains("domain=127.0.0.1", Host.SetCookie(host.Send("web-redirect", "/_forms/Logoff.aspx", null, "PINSAFE=abc"), "PINSAFE"));
         }
 
         [Fact]

@@ -49,8 +49,14 @@ namespace Web._forms {
             if (cookie != null)
             {
                 // Browsers delete a cookie whose expiry is in the past; the cookie is removed from
-                // the response first so only this expired copy is sent.
+                // the response first so only this expired copy is sent. It carries the domain that
+                // Login gave the cookie, or the browser keeps that one.
                 cookie.Expires = new DateTime(1970, 1, 1);
+                PINsafeSettings settings = new PINsafeSettings();
+                if (!string.IsNullOrEmpty(settings.AuthenticationDomain))
+                {
+                    cookie.Domain = settings.AuthenticationDomain;
+                }
                 Response.Cookies.Remove(PINSAFE_COOKIE_NAME);
                 Response.Cookies.Add(cookie);
             }
@@ -353,6 +359,7 @@ namespace Web._forms {
             if (img != null)
             {
                 img.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Gif);
+                img.Dispose();
             }
         }
     }

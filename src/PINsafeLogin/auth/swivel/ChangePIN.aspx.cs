@@ -115,7 +115,7 @@ namespace PINsafeLogin.auth.swivel
 
 					cookie = new HttpCookie(CP_COOKIE_NAME, "");
 					cookie.Path = "/";
-					cookie.Expires = DateTime.MinValue;
+					cookie.Expires = new DateTime(1970, 1, 1);
 					Response.Cookies.Add(cookie);
 				}
 			}

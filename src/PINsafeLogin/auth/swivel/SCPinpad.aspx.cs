@@ -36,6 +36,7 @@ namespace PINsafeLogin.auth.swivel
 				Response.AddHeader("Content-Disposition", header.ToString());
 				if (img != null) {
                     img.Save(Response.OutputStream, ImageFormat.Png);
+                    img.Dispose();
 				}
 			}
 		}
