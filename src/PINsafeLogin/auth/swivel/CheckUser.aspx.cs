@@ -31,7 +31,7 @@ namespace PINsafeLogin.auth.swivel
                 else
                 {
                     SwivelRequest request = new SwivelRequest();
-                    string exists = ((settings.EnableMultipleUsernames || settings.EnableMultipleUsernames) ? client.UserExistsByAttribute(request, username, settings.UserAttributes) : client.UserExists(request, username).ToString(CultureInfo.InvariantCulture));
+                    string exists = ((settings.EnableMultipleUsernames) ? client.UserExistsByAttribute(request, username, settings.UserAttributes) : client.UserExists(request, username).ToString(CultureInfo.InvariantCulture));
                     Response.Output.Write(exists);
                 }
             }

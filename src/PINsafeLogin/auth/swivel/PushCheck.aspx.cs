@@ -20,7 +20,6 @@ namespace PINsafeLogin.auth.swivel
             }
 
             SwivelClient client = SwivelClient.GetWebInstance();
-            SwivelRequest request = new SwivelRequest();
 
             // We only want a status, we don't want to do anything else
             string result, contenttype;
