@@ -42,15 +42,15 @@ namespace PINsafeLogin.auth
             string logonPath = settings.LogonPath;
             string authPath = settings.AuthPath;
 
-            var cookValue = Request.Cookies[COOKIE_NAME];
+            var authCookie = Request.Cookies[COOKIE_NAME];
             var sessCookie = Request.Cookies["sessionid"];
             var caCookie = Request.Cookies["caCookie"];
 
             // All three cookies must be present; if any one is missing the user is treated as not
             // signed in and goes through authentication again.
-            if (cookValue != null && sessCookie != null && caCookie != null) {
+            if (authCookie != null && sessCookie != null && caCookie != null) {
                 // We have the cookies, check the authentication cookie is still valid
-                if (client.CookieValid(cookValue.Value)) {
+                if (client.CookieValid(authCookie.Value)) {
                     bLoggedIn = true;
                 } else {
                     Debug.WriteDebug("Authentication cookie is not valid");
@@ -87,13 +87,13 @@ namespace PINsafeLogin.auth
                 int pinStatus = 0;
 
                 // If they have not yet authenticated we need to perform the correct authentication
-                bool anr = client.CheckAuthenticationRequired(request, username, Request.UserHostAddress);
+                bool authRequired = client.CheckAuthenticationRequired(request, username, Request.UserHostAddress);
 
-                Debug.WriteLine((anr ? "Authentication required" : "Authentication NOT required") + " for authentication");
+                Debug.WriteLine((authRequired ? "Authentication required" : "Authentication NOT required") + " for authentication");
 
                 // Only need to check authentication state if authentication is required
                 // and push is enabled.
-                if (settings.UsePush && anr) {
+                if (settings.UsePush && authRequired) {
                     // If OTC is blank or state is not set then initiate Push. Otherwise check state.
                     if ((String.IsNullOrEmpty(otc)) || String.IsNullOrEmpty(AuthState.Value)) {
                         Debug.WriteLine("Initiating Push authentication for " + username);
@@ -148,7 +148,7 @@ namespace PINsafeLogin.auth
 
                 // Actual Authentication here
                 string cookie;
-                if (anr) {
+                if (authRequired) {
                     cookie = (String.IsNullOrEmpty(attribute)) ?
                         client.Login(request, username, password2, otc, cookieExpires) : client.LoginByAttribute(request, username, attribute, password2, otc, cookieExpires);
                 } else {
@@ -195,16 +195,16 @@ namespace PINsafeLogin.auth
                 }
 
                 // Based on the PIN status choose the cookie to set
-                string oldCookieName = (pinStatus > 0 && settings.RedirectChangePin) ? CP_COOKIE_NAME : COOKIE_NAME;
+                string cookieName = (pinStatus > 0 && settings.RedirectChangePin) ? CP_COOKIE_NAME : COOKIE_NAME;
 
                 if (cookie != null) {
                     // Setup OWA logon cookie to be sent on redirect
-                    cookValue = new HttpCookie(oldCookieName, cookie);
-                    cookValue.Path = "/";
-                    cookValue.HttpOnly = true;
-                    cookValue.Secure = true;
+                    authCookie = new HttpCookie(cookieName, cookie);
+                    authCookie.Path = "/";
+                    authCookie.HttpOnly = true;
+                    authCookie.Secure = true;
 
-                    RedirectAndPost(authPath, cookValue, owaState);
+                    RedirectAndPost(authPath, authCookie, owaState);
 
                     return;
                 }
@@ -397,7 +397,7 @@ namespace PINsafeLogin.auth
             StringBuilder strForm = new StringBuilder("<html>");
             // The page submits itself on load, so the browser forwards the saved fields as a POST
             // together with the new cookie.
-            strForm.AppendFormat("<body onload='document.forms[0].submit()'>");
+            strForm.Append("<body onload='document.forms[0].submit()'>");
             strForm.AppendFormat("<form action='{0}' method='post'>", HttpUtility.HtmlAttributeEncode(destUrl));
 
             foreach (string key in owaState.AllKeys)
