@@ -353,8 +353,7 @@ namespace Web._forms {
             }
 
             Response.ContentType = "image/gif";
-            System.Text.StringBuilder sb = new System.Text.StringBuilder("inline; filename=turing.gif");
-            Response.AddHeader("Content-Disposition", sb.ToString());
+            Response.AddHeader("Content-Disposition", "inline; filename=turing.gif");
             // With a 200 status but no image, the GIF headers are still sent with an empty body.
             if (img != null)
             {

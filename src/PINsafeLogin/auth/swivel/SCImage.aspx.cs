@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Net;
-using System.Text;
 using System.Web;
 using System.Web.UI;
 using com.cydalix.pinsafe;
@@ -28,8 +27,7 @@ namespace PINsafeLogin.auth.swivel
                 }
 
                 Response.ContentType = "image/gif";
-                StringBuilder header = new StringBuilder("inline; filename=turing.gif");
-                Response.AddHeader("Content-Disposition", header.ToString());
+                Response.AddHeader("Content-Disposition", "inline; filename=turing.gif");
 
                 Image img = SwivelClient.BlankImage;
                 if (img != null) {
@@ -64,8 +62,7 @@ namespace PINsafeLogin.auth.swivel
 
                 Response.ContentType = "image/gif";
 
-                StringBuilder header = new StringBuilder("inline; filename=turing.gif");
-                Response.AddHeader("Content-Disposition", header.ToString());
+                Response.AddHeader("Content-Disposition", "inline; filename=turing.gif");
                 if (img != null) {
                     img.Save(Response.OutputStream, ImageFormat.Gif);
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Net;
-using System.Text;
 using System.Web;
 using System.Web.UI;
 using com.cydalix.pinsafe;
@@ -32,8 +31,7 @@ namespace PINsafeLogin.auth.swivel
 				
 				Response.ContentType = "image/png";
 
-				StringBuilder header = new StringBuilder("inline; filename=pinpad.png");
-				Response.AddHeader("Content-Disposition", header.ToString());
+				Response.AddHeader("Content-Disposition", "inline; filename=pinpad.png");
 				if (img != null) {
                     img.Save(Response.OutputStream, ImageFormat.Png);
                     img.Dispose();
