@@ -13,66 +13,6 @@ namespace Web._forms {
     using System.IO;
 
 
-    public class CheckUser : System.Web.UI.Page
-    {
-        protected void Page_Load(object sender, System.EventArgs e)
-        {
-            string username = Request["username"];
-            // An absent or empty username answers false without contacting the PINsafe server.
-            if (username == null || "".Equals(username))
-            {
-                Response.Output.Write(false);
-            }
-            else
-            {
-                com.swivelsecure.pinsafe.PINsafeClient client = new com.swivelsecure.pinsafe.PINsafeClient();
-                Response.Output.Write(client.UserExists(username));
-            }
-            // Ending the response keeps the page markup out of the body, so the caller receives
-            // only the true or false text.
-            Response.End();
-        }
-    }
-
-    public class Logoff : System.Web.UI.Page
-    {
-        private const string PINSAFE_COOKIE_NAME = "PINSAFE";
-        private const string FEDAUTH_COOKIE_NAME = "FedAuth";
-        protected System.Web.UI.HtmlControls.HtmlForm form1;
-
-        protected void Page_Load(object sender, System.EventArgs e)
-        {
-            HttpCookie cookie;
-
-            // delete the PINsafe cookie
-            cookie = Request.Cookies[PINSAFE_COOKIE_NAME];
-            if (cookie != null)
-            {
-                // Browsers delete a cookie whose expiry is in the past; the cookie is removed from
-                // the response first so only this expired copy is sent. It carries the domain that
-                // Login gave the cookie, or the browser keeps that one.
-                cookie.Expires = new DateTime(1970, 1, 1);
-                PINsafeSettings settings = new PINsafeSettings();
-                if (!string.IsNullOrEmpty(settings.AuthenticationDomain))
-                {
-                    cookie.Domain = settings.AuthenticationDomain;
-                }
-                Response.Cookies.Remove(PINSAFE_COOKIE_NAME);
-                Response.Cookies.Add(cookie);
-            }
-
-            // delete the SharePoint Federation Authentication (SPFA) cookie
-            cookie = Request.Cookies[FEDAUTH_COOKIE_NAME];
-            if (cookie != null)
-            {
-                // Removing FedAuth ends the SharePoint session as well as the PINsafe one.
-                cookie.Expires = new DateTime(1970, 1, 1);
-                Response.Cookies.Remove(FEDAUTH_COOKIE_NAME);
-                Response.Cookies.Add(cookie);
-            }
-        }
-    }
-
     public class Login : System.Web.UI.Page
     {
         private const string COOKIE_NAME = "PINSAFE";
@@ -332,34 +272,6 @@ namespace Web._forms {
             // request; the port is not compared.
             return (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps)
                 && string.Equals(target.Host, Request.Url.Host, StringComparison.OrdinalIgnoreCase);
-        }
-    }
-
-    public class SCImage : System.Web.UI.Page
-    {
-        protected void Page_Load(object sender, System.EventArgs e)
-        {
-            string sessionId = Request["sessionid"];
-            string username = Request["username"];
-
-            PINsafeClient client = new PINsafeClient();
-            int statusCode;
-            System.Drawing.Image img = client.GetImage(sessionId, username, out statusCode);
-            // Any status other than 200 is passed to the browser with no image body.
-            if (statusCode != 200)
-            {
-                Response.StatusCode = statusCode;
-                return;
-            }
-
-            Response.ContentType = "image/gif";
-            Response.AddHeader("Content-Disposition", "inline; filename=turing.gif");
-            // With a 200 status but no image, the GIF headers are still sent with an empty body.
-            if (img != null)
-            {
-                img.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Gif);
-                img.Dispose();
-            }
         }
     }
 }
