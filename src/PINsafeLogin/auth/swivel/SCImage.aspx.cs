@@ -65,6 +65,7 @@ namespace PINsafeLogin.auth.swivel
                 Response.AddHeader("Content-Disposition", "inline; filename=turing.gif");
                 if (img != null) {
                     img.Save(Response.OutputStream, ImageFormat.Gif);
+                    img.Dispose();
                 }
             }
 		}
